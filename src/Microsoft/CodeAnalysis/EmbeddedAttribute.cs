@@ -1,0 +1,5 @@
+namespace Microsoft.CodeAnalysis
+{
+    /// <summary>Indicates that the attributed type is to be embedded in consuming assemblies.</summary>
+    internal sealed class EmbeddedAttribute : global::System.Attribute { }
+}

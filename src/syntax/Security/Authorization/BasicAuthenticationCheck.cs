@@ -1,0 +1,103 @@
+using Microsoft.Extensions.Primitives;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Security.Claims;
+using System.Text.Encodings.Web;
+using System.Threading.Tasks;
+
+namespace syntax.Security.Authorization
+{
+    public interface IBasicAuthenticationCheck
+    {
+        Task<bool> IsValidUserAsync(BasicAuthenticationOptions options, IHttpClientFactory httpClientFactory);
+    }
+    public class BasicAuthenticationCheck : IBasicAuthenticationCheck
+    {
+        public async Task<bool> IsValidUserAsync(BasicAuthenticationOptions options, IHttpClientFactory httpClientFactory)
+        {
+            if (options == null)
+            {
+                return false;
+            }
+            switch (options.CheckType)
+            {
+                case BasicAuthenticationCheckType.ByLoginRepository:
+                    if (options.LoginRepository != null && !string.IsNullOrWhiteSpace(options.TokenAuthenticationOptions.UserName))
+                    {
+                        options.LoginRepository.TryGetValue(options.TokenAuthenticationOptions.UserName,out string userPassWord);
+
+                        if (!string.IsNullOrWhiteSpace(userPassWord))
+                        {
+                            if (userPassWord.Equals(options.TokenAuthenticationOptions.UserPassword, StringComparison.Ordinal))
+                            {
+                                return true;
+                            }
+                            else
+                            {
+                                if (options.LoginRepository.Count == 1)
+                                {
+                                    options.LoginRepository.TryGetValue("*", out string oValue);
+                                    if (oValue == "*")
+                                    {
+                                        return true;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    break;
+                case BasicAuthenticationCheckType.ByTokenService:
+                    var oResult = await GetTokenResponseAsync(options.TokenAuthenticationOptions, httpClientFactory).ConfigureAwait(false);
+                    if (oResult != null && oResult.ExpiresIn > 0)
+                    {
+                        return true;
+                    }
+                    break;
+                default:
+                    break;
+            }
+
+            return false;
+        }
+
+
+        public async Task<AuthenticationTokenResponseModel> GetTokenResponseAsync(TokenServiceAuthenticationOptions authenticationOptions, IHttpClientFactory httpClientFactory)
+        {
+            using (var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName))
+            {
+                var oAuthenticationTokenRequestModel = new AuthenticationTokenRequestModel
+                {
+                    GrantType = TokenServiceAuthenticationRequestMapping.GrantType_Password,
+                    ClientId = authenticationOptions.ClientId ?? throw new Exception("ClientId"),
+                    ClientSecret = authenticationOptions.ClientSecret ?? throw new Exception("ClientSecret"),
+                    Username = authenticationOptions.UserName,
+                    Password = authenticationOptions.UserPassword
+                };
+
+                var oBody = GetTokenRequestBody(oAuthenticationTokenRequestModel);
+                var oResponse = await httpClient.PostAsync(authenticationOptions.TokenEndpoint, oBody).ConfigureAwait(false);
+                var oResponseContent = await oResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var oResult = JsonConvert.DeserializeObject<AuthenticationTokenResponseModel>(oResponseContent);
+                return oResult;
+            }
+        }
+
+
+        public FormUrlEncodedContent GetTokenRequestBody(AuthenticationTokenRequestModel authenticationTokenRequestModel)
+        {
+            var oList = new List<KeyValuePair<string, string>>
+            {
+                new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.GrantType,authenticationTokenRequestModel.GrantType),
+                new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.ClientId,authenticationTokenRequestModel.ClientId),
+                new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.ClientSecret,authenticationTokenRequestModel.ClientSecret),
+                new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.Username,authenticationTokenRequestModel.Username),
+                new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.Password,authenticationTokenRequestModel.Password)
+            };
+            var obody = new FormUrlEncodedContent(oList);
+
+            return obody;
+        }
+    }
+}

@@ -1,0 +1,87 @@
+/*
+ * Builds two parallel lookups from configuration, each keyed by an entry's interface, then
+ * service, then scope: one holds client ids, the other the client objects. Before a client is
+ * stored, a token service reference in its handler configuration is resolved against the shared
+ * token service repository configuration. The client's url, query, credentials and locator are
+ * copied onto that shared entry, and the client is pointed at it. The configured constructor
+ * chains to the parameterless one so both dictionaries exist before any entry is added.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace syntax.Security.Authorization
+    {
+    public class RemoteServiceClientRepository : IRemoteServiceClientRepository
+    {
+        /// <summary>
+        /// Interface, then service, then scope, then the client objects in configuration order.
+        /// </summary>
+        public Dictionary<string, Dictionary<string, Dictionary<string, List<RemoteServiceClient>>>> ConfigurationRepository { get; private set; }
+        public Dictionary<string, Dictionary<string, Dictionary<string, List<string>>>> Repository { get; private set; }
+
+        public RemoteServiceClientRepository()
+        {
+            Repository = new Dictionary<string, Dictionary<string, Dictionary<string, List<string>>>>();
+            ConfigurationRepository = new Dictionary<string, Dictionary<string, Dictionary<string, List<RemoteServiceClient>>>>();
+        }
+
+        /// <summary>
+        /// A null config or an empty client list leaves both lookups empty; without the token
+        /// service repository configuration, clients keep their own token service settings.
+        /// </summary>
+        public RemoteServiceClientRepository(RemoteServiceClientRepositoryConfiguration config, HttpTokenServiceRepositoryConfiguration httpTokenServiceRepositoryConfiguration = null) : this()
+        {
+            if (config != null && config.Clients != null && config.Clients.Any())
+            {
+                foreach (var repoConfig in config.Clients)
+                {
+                    // Wraps the one client in a list only so the merge can run inside Select;
+                    // FirstOrDefault hands back that same client.
+                    var client = new List<RemoteServiceClient>(new[] { repoConfig.Client })
+                        .Select(client =>
+                        {
+                            var httpTokenServiceConfiguration = client.MessageHandler?.TokenAcquisitionHandler?.HttpTokenServiceConfiguration;
+
+                            // Merge client repository config with token service repository config
+                            if (httpTokenServiceConfiguration != null && !string.IsNullOrEmpty(httpTokenServiceConfiguration.IdRef) && httpTokenServiceRepositoryConfiguration != null)
+                            {
+                                // Ids match case-insensitively, so an IdRef of "sts" finds an
+                                // entry whose Id is "STS".
+                                var httpTokenServiceConfig = httpTokenServiceRepositoryConfiguration.Services.FirstOrDefault(x => x.Id.Equals(httpTokenServiceConfiguration.IdRef, StringComparison.OrdinalIgnoreCase));
+
+                                if (httpTokenServiceConfig != null)
+                                {
+                                    // These values overwrite the shared entry, nulls included;
+                                    // clients that reference the same id all end up on one object
+                                    // holding the values of the last one processed.
+                                    httpTokenServiceConfig.Url = httpTokenServiceConfiguration.Url;
+                                    httpTokenServiceConfig.Query = httpTokenServiceConfiguration.Query;
+                                    httpTokenServiceConfig.UserName = httpTokenServiceConfiguration.UserName;
+                                    httpTokenServiceConfig.Password = httpTokenServiceConfiguration.Password;
+                                    httpTokenServiceConfig.TokenLocator = httpTokenServiceConfiguration.TokenLocator;
+                                    client.MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration = httpTokenServiceConfig;
+                                }
+                            }
+
+                            return client;
+                        })
+                        .FirstOrDefault();
+
+                    // TryAdd keeps an existing inner level, so entries sharing interface, service
+                    // and scope collect in one list; a repeated id is appended again.
+                    Repository.TryAdd(repoConfig.Fm360Interface, new Dictionary<string, Dictionary<string, List<string>>>());
+                    Repository[repoConfig.Fm360Interface].TryAdd(repoConfig.Fm360Service, new Dictionary<string, List<string>>());
+                    Repository[repoConfig.Fm360Interface][repoConfig.Fm360Service].TryAdd(repoConfig.Fm360Scope, new List<string>());
+                    Repository[repoConfig.Fm360Interface][repoConfig.Fm360Service][repoConfig.Fm360Scope].Add(client.Id);
+
+                    ConfigurationRepository.TryAdd(repoConfig.Fm360Interface, new Dictionary<string, Dictionary<string, List<RemoteServiceClient>>>());
+                    ConfigurationRepository[repoConfig.Fm360Interface].TryAdd(repoConfig.Fm360Service, new Dictionary<string, List<RemoteServiceClient>>());
+                    ConfigurationRepository[repoConfig.Fm360Interface][repoConfig.Fm360Service].TryAdd(repoConfig.Fm360Scope, new List<RemoteServiceClient>());
+                    ConfigurationRepository[repoConfig.Fm360Interface][repoConfig.Fm360Service][repoConfig.Fm360Scope].Add(client);
+                }
+            }
+        }
+    }
+
+}
