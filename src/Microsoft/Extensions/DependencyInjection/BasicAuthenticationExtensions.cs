@@ -11,7 +11,7 @@ namespace Microsoft.Extensions.DependencyInjection;
 
 public static class BasicAuthenticationExtensions
 {
-    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions = null)
+    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, syntax.Security.Authorization.HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions = null)
         where TAuthCheck : class, IAuthenticationCheck
     {
         return builder.AddBasic<TAuthCheck>(
@@ -20,7 +20,7 @@ public static class BasicAuthenticationExtensions
             _ => { });
     }
 
-    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, string authenticationScheme, HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions = null)
+    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, string authenticationScheme, syntax.Security.Authorization.HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions = null)
     where TAuthCheck : class, IAuthenticationCheck
     {
         return builder.AddBasic<TAuthCheck>(
@@ -29,7 +29,7 @@ public static class BasicAuthenticationExtensions
             _ => { });
     }
 
-    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, Action<BasicAuthenticationOptions> configureOptions, HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions = null)
+    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, Action<BasicAuthenticationOptions> configureOptions, syntax.Security.Authorization.HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions = null)
         where TAuthCheck : class, IAuthenticationCheck
     {
         return builder.AddBasic<TAuthCheck>(
@@ -39,7 +39,7 @@ public static class BasicAuthenticationExtensions
             );
     }
 
-    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, string authenticationScheme, HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions, Action<BasicAuthenticationOptions> configureOptions)
+    public static AuthenticationBuilder AddBasic<TAuthCheck>(this AuthenticationBuilder builder, string authenticationScheme, syntax.Security.Authorization.HttpClientFactoryBuilderOptions? httpClientFactoryBuilderOptions, Action<BasicAuthenticationOptions> configureOptions)
         where TAuthCheck : class, IAuthenticationCheck
     {
         builder.Services.AddSingleton<IPostConfigureOptions<BasicAuthenticationOptions>, BasicAuthenticationPostConfigureOptions>();

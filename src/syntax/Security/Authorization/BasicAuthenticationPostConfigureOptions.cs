@@ -17,9 +17,9 @@ public class BasicAuthenticationPostConfigureOptions : IPostConfigureOptions<Bas
 {
     public void PostConfigure(string name, BasicAuthenticationOptions options)
     {
-        // Unspecified is rejected before anything else. Realm is then required whatever the check
+        // None is rejected before anything else. Realm is then required whatever the check
         // type.
-        if (options.CheckType == BasicAuthenticationCheckType.Unspecified) throw new InvalidOperationException($"{nameof(options.CheckType)} must be provided in options");
+        if (options.CheckType == BasicAuthenticationCheckType.None) throw new InvalidOperationException($"{nameof(options.CheckType)} must be provided in options");
 
         if (string.IsNullOrEmpty(options.Realm)) throw new InvalidOperationException($"{nameof(options.Realm)} must be provided in options");
 

@@ -1,8 +1,6 @@
 /*
  * Inherits every HttpTokenService setting and adds only a nullable Id.
  */
-using syntax.Security.Authorization.Models;
-
 namespace syntax.Security.Authorization;
 
 public class HttpTokenServiceConfigurationItem : HttpTokenService

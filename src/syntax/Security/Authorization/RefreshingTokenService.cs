@@ -49,8 +49,8 @@ namespace syntax.Security.Authorization
 
 			public AuthToken ReadToken()
 			{
-				// Never fetches; AccessToken stays null until a refresh has succeeded.
-				return new AuthToken { Scheme = this.Scheme, AccessToken = this.Token};
+				// Never fetches; Token stays null until a refresh has succeeded.
+				return new AuthToken { Scheme = this.Scheme, Token = this.Token};
 			}
 
 			public async Task<AuthToken> ReadOrAcquireTokenAsync(string userName = null, string password = null)
@@ -64,7 +64,7 @@ namespace syntax.Security.Authorization
 							string.IsNullOrEmpty(password) ? this.Password : password);
 				}
 
-				return new AuthToken { Scheme = this.Scheme, AccessToken = this.Token};
+				return new AuthToken { Scheme = this.Scheme, Token = this.Token};
 			}
 
 			public async Task<DateTime> RefreshTokenAsync(string userName = null, string password = null)
