@@ -11,7 +11,9 @@ public class RepositoryTests
       "HttpTokenServiceRepository": {
         "Services": [
           { "Id": "form", "ClientType": "HttpClient", "DefaultUrl": "{url}token", "DefaultQuery": "username={userName}&password={password}",
-            "DefaultUserName": "alice", "DefaultPassword": "wonderland", "DefaultTokenLocator": "$.authenticate.token" }
+            "DefaultUserName": "alice", "DefaultPassword": "wonderland", "DefaultTokenLocator": "$.authenticate.token" },
+          { "Id": "graphql", "ClientType": "GraphQlClient", "DefaultUrl": "{url}graphql", "DefaultUserName": "bob", "DefaultPassword": "builder",
+            "DefaultQuery": "mutation ($userName: String, $password: String) { getToken(userName: $userName, password: $password) { tokenResult { payload { token } } } }" }
         ]
       },
       "RemoteServiceClientRepository": {
@@ -21,7 +23,13 @@ public class RepositoryTests
               "MessageHandler": { "Type": "HttpMessageHandler", "UseCompression": true, "MaxConnectionsPerServer": 4 } } },
           { "Fm360Interface": "api", "Fm360Service": "echo", "Fm360Scope": "bearer",
             "Client": { "Id": "token", "BaseUrl": "{url}",
-              "MessageHandler": { "Type": "TokenService", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "IdRef": "form" } } } } },
+              "MessageHandler": { "Type": "TokenService", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "IdRef": "form", "UserName": "alice" } } } } },
+          { "Fm360Interface": "api", "Fm360Service": "echo", "Fm360Scope": "bearer",
+            "Client": { "Id": "token-bob", "BaseUrl": "{url}",
+              "MessageHandler": { "Type": "TokenService", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "IdRef": "form", "UserName": "bob", "Password": "builder" } } } } },
+          { "Fm360Interface": "api", "Fm360Service": "echo", "Fm360Scope": "graphql",
+            "Client": { "Id": "graphql", "BaseUrl": "{url}",
+              "MessageHandler": { "Type": "TokenService", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "IdRef": "graphql" } } } } },
           { "Fm360Interface": "api", "Fm360Service": "echo", "Fm360Scope": "basic",
             "Client": { "Id": "basic", "BaseUrl": "{url}",
               "MessageHandler": { "Type": "BasicAuthHandler", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "UserName": "bob", "Password": "builder" } } } } }
@@ -54,9 +62,10 @@ public class RepositoryTests
             Bind<RemoteServiceClientRepositoryConfiguration>(RemoteServiceClientRepositoryConfiguration.ConfigurationSection),
             Bind<HttpTokenServiceRepositoryConfiguration>(HttpTokenServiceRepositoryConfiguration.ConfigurationSection));
 
-        Assert.Equal(new[] { "plain", "bearer", "basic" }, repository.Repository["api"]["echo"].Keys);
-        Assert.Equal(new[] { "token" }, repository.Repository["api"]["echo"]["bearer"]);
-        var tokenService = repository.ConfigurationRepository["api"]["echo"]["bearer"].Single().MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration;
-        Assert.Equal(("http://127.0.0.1:5100/token", "alice"), (tokenService.DefaultUrl, tokenService.DefaultUserName));
+        Assert.Equal(new[] { "plain", "bearer", "graphql", "basic" }, repository.Repository["api"]["echo"].Keys);
+        Assert.Equal(new[] { "token", "token-bob" }, repository.Repository["api"]["echo"]["bearer"]);
+        var tokenServices = repository.ConfigurationRepository["api"]["echo"]["bearer"].Select(c => c.MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration).ToList();
+        Assert.Equal(new[] { "alice", "bob" }, tokenServices.Select(t => t.UserName));
+        Assert.All(tokenServices, t => Assert.Equal(("http://127.0.0.1:5100/token", TokenServiceClientType.HttpClient), (t.DefaultUrl, t.ClientType)));
     }
 }

@@ -84,7 +84,7 @@ public class TokenServerTests(TokenServerFixture server)
         services.AddHttpClientsFromHttpTokenServiceRepository(RepositoryTests.Configuration(server.Url));
         var factory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
 
-        foreach (var (id, scheme, user) in new[] { ("plain", "Basic", "bob"), ("token", "Bearer", "alice"), ("basic", "Basic", "bob") })
+        foreach (var (id, scheme, user) in new[] { ("plain", "Basic", "bob"), ("token", "Bearer", "alice"), ("token-bob", "Bearer", "bob"), ("graphql", "Bearer", "bob"), ("basic", "Basic", "bob") })
         {
             var echo = await factory.CreateClient(id).GetFromJsonAsync<Echo>("api/echo");
             Assert.Equal((scheme, user), (echo!.Scheme, echo.User));
@@ -103,6 +103,15 @@ public class TokenServerTests(TokenServerFixture server)
         Assert.Same(token, service.ReadToken(null, null));
 
         Assert.Null(await service.ReadOrAcquireTokenAsync(null, "bob", "wrong"));
+    }
+
+    [Fact]
+    public async Task HttpTokenService_SignsInOverGraphQl()
+    {
+        var service = new HttpTokenService(TokenServiceClientType.GraphQlClient, server.Url + "graphql", GetTokenMutation, "bob", "builder");
+
+        var token = await service.ReadOrAcquireTokenAsync(null, null);
+        Assert.Equal("bob", server.Store.Tokens[token.Token].User);
     }
 
     [Fact]

@@ -322,8 +322,8 @@ namespace syntax.Security.Authorization {
                     var graphQLResponse = await graphQLClient.SendMutationAsync<dynamic>(graphQLRequest);
 
                     // Read through dynamic binding, so the response data must contain
-                    // tokenResult.getToken.payload.token; a missing level throws at run time.
-                    var token = Convert.ToString(graphQLResponse.Data.tokenResult.getToken.payload.token);
+                    // getToken.tokenResult.payload.token; a missing level throws at run time.
+                    var token = Convert.ToString(graphQLResponse.Data.getToken.tokenResult.payload.token);
 
                     return token;
                 }

@@ -2,13 +2,14 @@
  * Builds two parallel lookups from configuration, each keyed by an entry's interface, then
  * service, then scope: one holds client ids, the other the client objects. Before a client is
  * stored, a token service reference in its handler configuration is resolved against the shared
- * token service repository configuration. The client's url, query, credentials and locator are
- * copied onto that shared entry, and the client is pointed at it. The configured constructor
+ * token service repository configuration. A copy of that shared entry takes the client's url,
+ * query, credentials and locator, and the client is pointed at the copy. The configured constructor
  * chains to the parameterless one so both dictionaries exist before any entry is added.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace syntax.Security.Authorization
     {
@@ -48,13 +49,12 @@ namespace syntax.Security.Authorization
                             {
                                 // Ids match case-insensitively, so an IdRef of "sts" finds an
                                 // entry whose Id is "STS".
-                                var httpTokenServiceConfig = httpTokenServiceRepositoryConfiguration.Services.FirstOrDefault(x => x.Id.Equals(httpTokenServiceConfiguration.IdRef, StringComparison.OrdinalIgnoreCase));
+                                var httpTokenServiceConfig = JsonConvert.DeserializeObject<HttpTokenServiceConfiguration>(JsonConvert.SerializeObject(httpTokenServiceRepositoryConfiguration.Services.FirstOrDefault(x => x.Id.Equals(httpTokenServiceConfiguration.IdRef, StringComparison.OrdinalIgnoreCase))));
 
                                 if (httpTokenServiceConfig != null)
                                 {
-                                    // These values overwrite the shared entry, nulls included;
-                                    // clients that reference the same id all end up on one object
-                                    // holding the values of the last one processed.
+                                    // These values overwrite the copy's, nulls included; the shared
+                                    // entry and the other clients that reference it stay as they were.
                                     httpTokenServiceConfig.Url = httpTokenServiceConfiguration.Url;
                                     httpTokenServiceConfig.Query = httpTokenServiceConfiguration.Query;
                                     httpTokenServiceConfig.UserName = httpTokenServiceConfiguration.UserName;
