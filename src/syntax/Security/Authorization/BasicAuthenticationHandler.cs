@@ -33,16 +33,15 @@ public class BasicAuthenticationHandler : AuthenticationHandler<BasicAuthenticat
             return AuthenticateResult.NoResult();
         }
 
-        string[] credentials;
+        string[] credentials = null;
         try
         {
             credentials = Encoding.Latin1.GetString(Convert.FromBase64String(header.Parameter ?? string.Empty)).Split(':', 2);
         }
         catch (FormatException)
         {
-            return AuthenticateResult.Fail("Invalid Basic authentication header");
         }
-        if (credentials.Length != 2)
+        if (credentials?.Length != 2)
         {
             return AuthenticateResult.Fail("Invalid Basic authentication header");
         }
