@@ -38,7 +38,7 @@ namespace GraphQL.Client.Http
 {
     using GraphQL.Client.Serializer.Newtonsoft;
 
-    public class GraphQLHttpClient
+    public class GraphQLHttpClient : IDisposable
     {
         private readonly Uri Endpoint;
         private readonly NewtonsoftJsonSerializer Serializer;
@@ -59,5 +59,7 @@ namespace GraphQL.Client.Http
             response.EnsureSuccessStatusCode();
             return Serializer.DeserializeResponse<T>(await response.Content.ReadAsStringAsync());
         }
+
+        public void Dispose() => HttpClient.Dispose();
     }
 }

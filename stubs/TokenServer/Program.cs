@@ -1,14 +1,15 @@
 /*
  * Stand-in token server for the library's tests and example; not a real sign-in server. For the
  * realm, clients and users in appsettings.json it answers the URL shapes that the library calls:
- * an OpenID Connect token endpoint (password, client_credentials and authorization_code grants),
- * a login page with its form post, the admin API's session delete, a plain HTTP token service
+ * an OpenID Connect token endpoint (password, client_credentials and authorization_code grants;
+ * the last with PKCE, S256 only, and an id token for the openid scope), a login page with its form post, the admin API's session delete, a plain HTTP token service
  * (/token), a GraphQL getToken mutation (/graphql) and /api/echo, which stands for a remote API.
  * What it issued is kept in memory; its JWTs are unsigned.
  */
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using GraphQL;
@@ -43,8 +44,10 @@ app.MapPost($"/realms/{realm}/protocol/openid-connect/token", async (HttpRequest
             if (clientId != adminClient || !store.IsClient(clientId, form["client_secret"])) return Error(401, "unauthorized_client");
             return Results.Json(new { access_token = store.Issue(clientId!, null, admin: true), expires_in = 60, token_type = "Bearer" });
         case "authorization_code":
-            if (!store.Codes.TryRemove(form["code"].ToString(), out var code) || code.ClientId != clientId) return Error(400, "invalid_grant");
-            return Results.Json(new { token_type = "Bearer", expires_in = 300, access_token = store.Issue(code.User, code.Session), id_token = store.Issue(code.User, code.Session), scope = code.Scope });
+            if (!store.Codes.TryRemove(form["code"].ToString(), out var code) || code.ClientId != clientId
+                || Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString()))) != code.CodeChallenge) return Error(400, "invalid_grant");
+            var openId = code.Scope?.Split(' ').Contains("openid") == true;
+            return Results.Json(new { token_type = "Bearer", expires_in = 300, access_token = store.Issue(code.User, code.Session), id_token = openId ? store.Issue(code.User, code.Session) : null, scope = code.Scope });
         default:
             return Error(400, "unsupported_grant_type");
     }
@@ -57,11 +60,12 @@ app.MapDelete($"/admin/realms/{realm}/sessions/{{session}}", (HttpRequest reques
     return store.Sessions.TryRemove(session, out _) ? Results.NoContent() : Results.NotFound();
 });
 
-app.MapGet($"/realms/{realm}/protocol/openid-connect/auth", (HttpContext context, string client_id, string redirect_uri, string? scope) =>
+app.MapGet($"/realms/{realm}/protocol/openid-connect/auth", (HttpContext context, string client_id, string redirect_uri, string? scope, string? code_challenge, string? code_challenge_method) =>
 {
     if (app.Configuration[$"Clients:{client_id}"] == null) return Error(400, "invalid_client");
+    if (string.IsNullOrEmpty(code_challenge) || code_challenge_method != "S256") return Error(400, "invalid_request");
     var sessionCode = Guid.NewGuid().ToString("N");
-    store.Logins[sessionCode] = new TokenStore.Login(client_id, redirect_uri, scope);
+    store.Logins[sessionCode] = new TokenStore.Login(client_id, redirect_uri, scope, code_challenge);
     context.Response.Cookies.Append("LOGIN_SESSION", sessionCode);
     return LoginPage(context, sessionCode, client_id);
 });
@@ -75,7 +79,7 @@ app.MapPost($"/realms/{realm}/login-actions/authenticate", async (HttpContext co
     store.Logins.TryRemove(session_code, out _);
     var session = store.OpenSession(userName!);
     var code = Guid.NewGuid().ToString("N");
-    store.Codes[code] = new TokenStore.Code(login.ClientId, userName!, session, login.Scope);
+    store.Codes[code] = new TokenStore.Code(login.ClientId, userName!, session, login.Scope, login.CodeChallenge);
     return Results.Redirect(QueryHelpers.AddQueryString(login.RedirectUri, new Dictionary<string, string?> { ["code"] = code, ["session_state"] = session }));
 });
 
@@ -112,8 +116,8 @@ app.Run();
 public class TokenStore(IConfiguration configuration)
 {
     public record Grant(string User, string? Session, bool Admin);
-    public record Login(string ClientId, string RedirectUri, string? Scope);
-    public record Code(string ClientId, string User, string Session, string? Scope);
+    public record Login(string ClientId, string RedirectUri, string? Scope, string CodeChallenge);
+    public record Code(string ClientId, string User, string Session, string? Scope, string CodeChallenge);
 
     public ConcurrentDictionary<string, Grant> Tokens { get; } = new();
     public ConcurrentDictionary<string, string> Sessions { get; } = new();

@@ -87,7 +87,7 @@ public class BasicAuthenticationTests
     [InlineData("alice", "wonderland", "alice", "wrong", false)]
     [InlineData("alice", "wonderland", "bob", "wonderland", false)]
     [InlineData("*", "*", "*", "anything", true)]
-    [InlineData("*", "*", "bob", "anything", false)]
+    [InlineData("*", "*", "bob", "anything", true)]
     public async Task LoginRepositoryRules_AreTheSameInEveryCheck(string storedUser, string storedPassword, string user, string password, bool expected)
     {
         var loginRepository = new Dictionary<string, string> { [storedUser] = storedPassword };

@@ -12,7 +12,7 @@ public class RepositoryTests
         "Services": [
           { "Id": "form", "ClientType": "HttpClient", "DefaultUrl": "{url}token", "DefaultQuery": "username={userName}&password={password}",
             "DefaultUserName": "alice", "DefaultPassword": "wonderland", "DefaultTokenLocator": "$.authenticate.token" },
-          { "Id": "graphql", "ClientType": "GraphQlClient", "DefaultUrl": "{url}graphql", "DefaultUserName": "bob", "DefaultPassword": "builder",
+          { "Id": "graphql", "ClientType": "GraphQlClient", "Url": "{url}graphql", "UserName": "bob", "Password": "builder",
             "DefaultQuery": "mutation ($userName: String, $password: String) { getToken(userName: $userName, password: $password) { tokenResult { payload { token } } } }" }
         ]
       },
@@ -29,7 +29,7 @@ public class RepositoryTests
               "MessageHandler": { "Type": "TokenService", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "IdRef": "form", "UserName": "bob", "Password": "builder" } } } } },
           { "Fm360Interface": "api", "Fm360Service": "echo", "Fm360Scope": "graphql",
             "Client": { "Id": "graphql", "BaseUrl": "{url}",
-              "MessageHandler": { "Type": "TokenService", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "IdRef": "graphql" } } } } },
+              "MessageHandler": { "Type": "TokenService", "UseCompression": true, "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "IdRef": "graphql" } } } } },
           { "Fm360Interface": "api", "Fm360Service": "echo", "Fm360Scope": "basic",
             "Client": { "Id": "basic", "BaseUrl": "{url}",
               "MessageHandler": { "Type": "BasicAuthHandler", "TokenAcquisitionHandler": { "HttpTokenServiceConfiguration": { "UserName": "bob", "Password": "builder" } } } } }
@@ -67,5 +67,7 @@ public class RepositoryTests
         var tokenServices = repository.ConfigurationRepository["api"]["echo"]["bearer"].Select(c => c.MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration).ToList();
         Assert.Equal(new[] { "alice", "bob" }, tokenServices.Select(t => t.UserName));
         Assert.All(tokenServices, t => Assert.Equal(("http://127.0.0.1:5100/token", TokenServiceClientType.HttpClient), (t.DefaultUrl, t.ClientType)));
+        var graphql = repository.ConfigurationRepository["api"]["echo"]["graphql"][0].MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration;
+        Assert.Equal(("http://127.0.0.1:5100/graphql", "bob", "builder"), (graphql.Url, graphql.UserName, graphql.Password));
     }
 }

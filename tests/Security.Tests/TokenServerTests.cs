@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Polly;
 using syntax.Security.Authorization;
 
 namespace Security.Tests;
@@ -59,6 +60,11 @@ public class TokenServerTests(TokenServerFixture server)
 
         options.TokenAuthenticationOptions.UserPassword = "wrong";
         Assert.False(await new BasicAuthenticationCheck().IsValidUserAsync(options, factory));
+
+        options.TokenAuthenticationOptions.UserPassword = "builder";
+        options.TokenAuthenticationOptions.HttpClientFactoryOptions = null;
+        Assert.True(await new BasicAuthenticationCheck().IsValidUserAsync(options, factory));
+        Assert.True(await new AuthenticationCheck().IsValidUserAsync(options, factory));
     }
 
     private class ReplyHandler(HttpStatusCode status, string body) : HttpMessageHandler
@@ -88,8 +94,26 @@ public class TokenServerTests(TokenServerFixture server)
         {
             var echo = await factory.CreateClient(id).GetFromJsonAsync<Echo>("api/echo");
             Assert.Equal((scheme, user), (echo!.Scheme, echo.User));
-            Assert.Equal(id == "plain", echo.AcceptEncoding.Contains("gzip"));
+            Assert.Equal(id is "plain" or "graphql", echo.AcceptEncoding.Contains("gzip"));
         }
+    }
+
+    [Fact]
+    public async Task TokenAcquisitionHandler_SendsTheTokenWhateverThePollyContext()
+    {
+        var services = new ServiceCollection().AddLogging();
+        services.AddHttpClientsFromHttpTokenServiceRepository(RepositoryTests.Configuration(server.Url));
+        var request = new HttpRequestMessage(HttpMethod.Get, "api/echo");
+        request.SetPolicyExecutionContext(new Context("caller", new Dictionary<string, object> { ["attempt"] = 1 }));
+        var response = await services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>().CreateClient("token").SendAsync(request);
+        Assert.Equal("alice", (await response.Content.ReadFromJsonAsync<Echo>())!.User);
+
+        var service = new HttpTokenService(TokenServiceClientType.HttpClient, server.Url + "token", "username={userName}&password={password}", "bob", "builder", "$.authenticate.token");
+        var withoutPolicy = new HttpClient(new TokenAcquisitionHandler(service, null, null));
+        Assert.Equal("bob", (await withoutPolicy.GetFromJsonAsync<Echo>(server.Url + "api/echo"))!.User);
+
+        var withoutService = await new HttpClient(new TokenAcquisitionHandler()).GetAsync(server.Url + "api/echo");
+        Assert.Equal(HttpStatusCode.Unauthorized, withoutService.StatusCode);
     }
 
     [Fact]
@@ -103,6 +127,10 @@ public class TokenServerTests(TokenServerFixture server)
         Assert.Same(token, service.ReadToken(null, null));
 
         Assert.Null(await service.ReadOrAcquireTokenAsync(null, "bob", "wrong"));
+
+        // The url and user name are the key as they are: no joined string of the two is shared.
+        Assert.Equal("alice", server.Store.Tokens[(await service.ReadOrAcquireTokenAsync(server.Url + "token?a-b", "c", null, "username=alice&password=wonderland"))!.Token].User);
+        Assert.Equal("bob", server.Store.Tokens[(await service.ReadOrAcquireTokenAsync(server.Url + "token?a", "b-c", null, "username=bob&password=builder"))!.Token].User);
     }
 
     [Fact]
@@ -136,6 +164,9 @@ public class TokenServerTests(TokenServerFixture server)
         var response = await AuthorizationCodeFlowTokenService.GetTokenAsync("example-api", "alice", "wonderland", "openid", openIdConnect + "auth", openIdConnect + "token", server.Url + "callback");
         Assert.Equal(("alice", "alice"), (response!.IdToken!.Subject, response.AccessToken!.Subject));
 
-        await Assert.ThrowsAsync<HttpRequestException>(() => AuthorizationCodeFlowTokenService.GetTokenAsync("example-api", "alice", "wrong", "openid", openIdConnect + "auth", openIdConnect + "token", server.Url + "callback"));
+        var withoutOpenId = await AuthorizationCodeFlowTokenService.GetTokenAsync("example-api", "bob", "builder", "profile", openIdConnect + "auth", openIdConnect + "token", server.Url + "callback");
+        Assert.Equal(("bob", null), (withoutOpenId!.AccessToken!.Subject, withoutOpenId.IdToken));
+
+        await Assert.ThrowsAsync<Exception>(() => AuthorizationCodeFlowTokenService.GetTokenAsync("example-api", "alice", "wrong", "openid", openIdConnect + "auth", openIdConnect + "token", server.Url + "callback"));
     }
 }

@@ -64,8 +64,7 @@ public static class AddHttpClientsFromHttpTokenServiceRepositoryExtension
                                                         }
                                                         if (client.MessageHandler.UseCompression)
                                                         {
-                                                            client.DefaultRequestHeaders.Remove("Accept-Encoding");
-                                                            client.DefaultRequestHeaders.Add("Accept-Encoding", "gzip, deflate;q=0.8");
+                                                            (client.DefaultRequestHeaders ??= new Dictionary<string, string>())["Accept-Encoding"] = "gzip, deflate;q=0.8";
                                                             handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                                                         }
                                                         return handler;
@@ -96,8 +95,7 @@ public static class AddHttpClientsFromHttpTokenServiceRepositoryExtension
                                                             }
                                                             if(client.MessageHandler.UseCompression)
                                                             {
-                                                                client.DefaultRequestHeaders.Remove("Accept-Encoding");
-                                                                client.DefaultRequestHeaders.Add("Accept-Encoding", "gzip, deflate;q=0.8");
+                                                                (client.DefaultRequestHeaders ??= new Dictionary<string, string>())["Accept-Encoding"] = "gzip, deflate;q=0.8";
                                                                 handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                                                             }
                                                             return handler;
@@ -130,8 +128,7 @@ public static class AddHttpClientsFromHttpTokenServiceRepositoryExtension
                                                         }
                                                         if (client.MessageHandler.UseCompression)
                                                         {
-                                                            client.DefaultRequestHeaders.Remove("Accept-Encoding");
-                                                            client.DefaultRequestHeaders.Add("Accept-Encoding", "gzip, deflate;q=0.8");
+                                                            (client.DefaultRequestHeaders ??= new Dictionary<string, string>())["Accept-Encoding"] = "gzip, deflate;q=0.8";
                                                             handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                                                         }
                                                         return handler;

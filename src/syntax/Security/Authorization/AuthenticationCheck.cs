@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Serilog;
 
@@ -25,14 +26,14 @@ public class AuthenticationCheck : IAuthenticationCheck
                         {
                             return true;
                         }
-                        else if(options.LoginRepository.Count == 1)
+                    }
+                    if(options.LoginRepository.Count == 1)
+                    {
+                        //check for wildcard accept...
+                        options.LoginRepository.TryGetValue("*", out var wildcardPassword);
+                        if (wildcardPassword == "*")
                         {
-                            //check for wildcard accept...
-                            options.LoginRepository.TryGetValue("*", out var wildcardPassword);
-                            if (wildcardPassword == "*")
-                            {
-                                return true;
-                            }
+                            return true;
                         }
                     }
                 }
@@ -57,7 +58,7 @@ public class AuthenticationCheck : IAuthenticationCheck
 
     public async Task<AuthenticationTokenResponseModel> GetAuthTokenAsync(TokenServiceAuthenticationOptions authenticationOptions, IHttpClientFactory httpClientFactory)
     {
-        using var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName);
+        using var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName ?? Options.DefaultName);
         return await GetAuthTokenAsync(authenticationOptions, httpClient).ConfigureAwait(false);
     }
 
@@ -124,7 +125,7 @@ public class AuthenticationCheck : IAuthenticationCheck
             return result;
         }
         
-        using var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName);
+        using var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName ?? Options.DefaultName);
 
         HttpResponseMessage? httpResponse = null;
         try

@@ -69,7 +69,8 @@ public class AuthorizationCodeFlowTokenService
         }
 
         // This only decodes the token strings; nothing here validates signatures or lifetimes.
-        var idToken = new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(t?.IdToken);
+        // No id token comes back when the scope does not ask for one (no openid).
+        var idToken = t?.IdToken == null ? null : new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(t.IdToken);
         var accessToken = new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(t?.AccessToken);
 
         return new AuthorizationCodeFlowTokenServiceResponse (t, idToken, accessToken);
@@ -94,7 +95,8 @@ public class AuthorizationCodeFlowTokenService
                         $"?client_id={Credentials.ClientId}" +
                         $"&redirect_uri={Uri.EscapeDataString(AppRedirectUrl)}" +
                         $"&response_type=code" +
-                        $"&scope={Scope}";
+                        $"&scope={Scope}" +
+                        $"&code_challenge={codeChallenge}&code_challenge_method=S256";
 
         var response = await HttpClient.GetAsync(returnUrl);
         response.EnsureSuccessStatusCode();
@@ -132,8 +134,7 @@ public class AuthorizationCodeFlowTokenService
 
         response.EnsureSuccessStatusCode();
 
-        var returnUrl = response.RequestMessage.RequestUri.ToString().Trim();
-        var code = returnUrl?.Substring(returnUrl.IndexOf('?')).TrimStart('?').Split('&').FirstOrDefault(param => param.StartsWith("code="))?.Replace("code=", "");
+        var code = ExtractCodeFromUriQueryParameter(response.RequestMessage.RequestUri);
 
         return code;
     }
@@ -141,7 +142,7 @@ public class AuthorizationCodeFlowTokenService
     private async Task<TokenResponse?> GetTokensAsync(string code, string codeVerifier)
     {
         // The form body is built by hand, and the code is inserted as received.
-        var value = $"client_id={Credentials.ClientId}&redirect_uri={Uri.EscapeDataString(AppRedirectUrl)}&grant_type=authorization_code&code={code}";
+        var value = $"client_id={Credentials.ClientId}&redirect_uri={Uri.EscapeDataString(AppRedirectUrl)}&grant_type=authorization_code&code={code}&code_verifier={codeVerifier}";
 
         var content = new StringContent(value, Encoding.UTF8, "application/x-www-form-urlencoded");
 

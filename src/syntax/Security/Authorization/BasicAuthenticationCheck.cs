@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using System;
@@ -34,16 +35,13 @@ namespace syntax.Security.Authorization
                             {
                                 return true;
                             }
-                            else
+                        }
+                        if (options.LoginRepository.Count == 1)
+                        {
+                            options.LoginRepository.TryGetValue("*", out string oValue);
+                            if (oValue == "*")
                             {
-                                if (options.LoginRepository.Count == 1)
-                                {
-                                    options.LoginRepository.TryGetValue("*", out string oValue);
-                                    if (oValue == "*")
-                                    {
-                                        return true;
-                                    }
-                                }
+                                return true;
                             }
                         }
                     }
@@ -65,7 +63,7 @@ namespace syntax.Security.Authorization
 
         public async Task<AuthenticationTokenResponseModel> GetTokenResponseAsync(TokenServiceAuthenticationOptions authenticationOptions, IHttpClientFactory httpClientFactory)
         {
-            using (var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName))
+            using (var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName ?? Options.DefaultName))
             {
                 var oAuthenticationTokenRequestModel = new AuthenticationTokenRequestModel
                 {

@@ -19,7 +19,7 @@ namespace syntax.Security.Authorization
 					if (string.IsNullOrWhiteSpace(user) == false)
 					{
 						// A missing name leaves the password null, which the blank check below
-						// rejects.
+						// rejects; the wildcard may still accept it.
 						loginRepository.TryGetValue(user, out var userPassword);
 						if (string.IsNullOrWhiteSpace(userPassword) == false)
 						{
@@ -28,17 +28,17 @@ namespace syntax.Security.Authorization
 							{
 								return Task.FromResult(true);
 							}
+						}
 
-							// Reached only when the stored password differs and the table holds
-							// one entry.
-							if (loginRepository.Count == 1)
+						// Reached when the name is missing or its stored password differs, and
+						// the table holds one entry.
+						if (loginRepository.Count == 1)
+						{
+							// global -> global password
+							loginRepository.TryGetValue("*", out var globalRepository);
+							if (globalRepository == "*")
 							{
-								// global -> global password
-								loginRepository.TryGetValue("*", out var globalRepository);
-								if (globalRepository == "*")
-								{
-									return Task.FromResult(true);
-								}
+								return Task.FromResult(true);
 							}
 						}
 					}

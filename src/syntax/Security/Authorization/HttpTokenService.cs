@@ -75,7 +75,7 @@ namespace syntax.Security.Authorization {
         /// <summary>
         /// Stores one token per (Url, UserName) tuple.
         /// </summary>
-        public ConcurrentDictionary<int, AuthToken> TokenRepository { get; private set; } = new ConcurrentDictionary<int, AuthToken>();
+        public ConcurrentDictionary<(string Url, string UserName), AuthToken> TokenRepository { get; private set; } = new ConcurrentDictionary<(string Url, string UserName), AuthToken>();
 
         /// <summary>
         /// Date when latest token was last refreshed.
@@ -254,11 +254,11 @@ namespace syntax.Security.Authorization {
                                 paramPairs.Add(new KeyValuePair<string, string>(name, value));
                             }
                         }
-                        var httpClient = new HttpClient();
+                        using (var httpClient = new HttpClient())
                         // The fields are sent as an application/x-www-form-urlencoded POST body,
                         // whose encoding escapes special characters in the substituted
                         // credentials.
-                        var res = await httpClient.PostAsync(url, new FormUrlEncodedContent(paramPairs));
+                        using (var res = await httpClient.PostAsync(url, new FormUrlEncodedContent(paramPairs)))
                         // A non-success status leaves token null, so nothing is cached and no
                         // exception is raised for it.
                         if (res.IsSuccessStatusCode) {
@@ -283,7 +283,7 @@ namespace syntax.Security.Authorization {
 
                 // Uses the same key derivation as the lookup methods, so a later ReadToken with
                 // the same url and user finds this entry.
-                int key = GetRepositoryKey(url, userName);
+                var key = GetRepositoryKey(url, userName);
 
                 // A new entry gets this service's Scheme. An existing entry is replaced by a new
                 // AuthToken that keeps the old Scheme and carries the new token string, so callers
@@ -309,7 +309,7 @@ namespace syntax.Security.Authorization {
 
             // The Uri constructor throws for a null or malformed url, so this path fails before
             // any request is made without a usable url.
-            var graphQLClient = new GraphQLHttpClient(new Uri(url), new NewtonsoftJsonSerializer());
+            using var graphQLClient = new GraphQLHttpClient(new Uri(url), new NewtonsoftJsonSerializer());
             {
                 // userName and password are sent as GraphQL variables with those exact names, so
                 // the configured query must declare matching variables; they are not substituted
@@ -334,7 +334,7 @@ namespace syntax.Security.Authorization {
         /// Null when the key has no entry; shared by the public ReadToken overload and
         /// ReadOrAcquireTokenAsync.
         /// </summary>
-        private AuthToken ReadToken(int key) {
+        private AuthToken ReadToken((string Url, string UserName) key) {
             this.TokenRepository.TryGetValue(key, out var token);
             return token;
         }
@@ -343,15 +343,15 @@ namespace syntax.Security.Authorization {
         /// Password, query, locator and client type are not part of the key, so calls with the same
         /// url and user name share one cached token even when their passwords differ.
         /// </summary>
-        private int GetRepositoryKey(string url, string userName) {
+        private (string Url, string UserName) GetRepositoryKey(string url, string userName) {
             if (string.IsNullOrEmpty(url)) {
                 throw new ArgumentNullException("url");
             }
             if (string.IsNullOrEmpty(userName)) {
                 throw new ArgumentNullException("userName");
             }
-            // Example: url 'U' and user 'alice' produce the hash of the string 'U-alice'.
-            return (url + "-" + userName).GetHashCode();
+            // Example: url 'U' and user 'alice' produce the key ('U', 'alice').
+            return (url, userName);
         }
     }
 }

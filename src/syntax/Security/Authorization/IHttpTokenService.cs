@@ -22,7 +22,7 @@ namespace syntax.Security.Authorization
         /// and <see cref="ReadOrAcquireTokenAsync"/> 
         /// or <see cref="RefreshTokenAsync"/>
         /// </summary>
-        ConcurrentDictionary<int, AuthToken> TokenRepository { get; }
+        ConcurrentDictionary<(string Url, string UserName), AuthToken> TokenRepository { get; }
 
         /// <summary>
         /// Read the time from refreshing any token

@@ -95,7 +95,7 @@ namespace syntax.Security.Authorization
 				string token = null;
 				try
 				{
-					var graphQLClient = new GraphQL.Client.Http.GraphQLHttpClient(Url,new GraphQL.Client.Serializer.Newtonsoft.NewtonsoftJsonSerializer());
+					using var graphQLClient = new GraphQL.Client.Http.GraphQLHttpClient(Url,new GraphQL.Client.Serializer.Newtonsoft.NewtonsoftJsonSerializer());
 					var request = new GraphQL.GraphQLRequest
 					{
 						Query = Query,

@@ -2,14 +2,16 @@
  * Builds two parallel lookups from configuration, each keyed by an entry's interface, then
  * service, then scope: one holds client ids, the other the client objects. Before a client is
  * stored, a token service reference in its handler configuration is resolved against the shared
- * token service repository configuration. A copy of that shared entry takes the client's url,
- * query, credentials and locator, and the client is pointed at the copy. The configured constructor
- * chains to the parameterless one so both dictionaries exist before any entry is added.
+ * token service repository configuration. A copy of that shared entry takes the url, query,
+ * credentials and locator that the client gives, and the client is pointed at the copy. The
+ * configured constructor chains to the parameterless one so both dictionaries exist before any
+ * entry is added.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using syntax.Security.Helpers;
 
 namespace syntax.Security.Authorization
     {
@@ -53,13 +55,14 @@ namespace syntax.Security.Authorization
 
                                 if (httpTokenServiceConfig != null)
                                 {
-                                    // These values overwrite the copy's, nulls included; the shared
-                                    // entry and the other clients that reference it stay as they were.
-                                    httpTokenServiceConfig.Url = httpTokenServiceConfiguration.Url;
-                                    httpTokenServiceConfig.Query = httpTokenServiceConfiguration.Query;
-                                    httpTokenServiceConfig.UserName = httpTokenServiceConfiguration.UserName;
-                                    httpTokenServiceConfig.Password = httpTokenServiceConfiguration.Password;
-                                    httpTokenServiceConfig.TokenLocator = httpTokenServiceConfiguration.TokenLocator;
+                                    // The values the client gives overwrite the copy's, the others
+                                    // keep the shared entry's; the shared entry and the other
+                                    // clients that reference it stay as they were.
+                                    httpTokenServiceConfig.Url = httpTokenServiceConfiguration.Url.AsNullIfEmpty() ?? httpTokenServiceConfig.Url;
+                                    httpTokenServiceConfig.Query = httpTokenServiceConfiguration.Query.AsNullIfEmpty() ?? httpTokenServiceConfig.Query;
+                                    httpTokenServiceConfig.UserName = httpTokenServiceConfiguration.UserName.AsNullIfEmpty() ?? httpTokenServiceConfig.UserName;
+                                    httpTokenServiceConfig.Password = httpTokenServiceConfiguration.Password.AsNullIfEmpty() ?? httpTokenServiceConfig.Password;
+                                    httpTokenServiceConfig.TokenLocator = httpTokenServiceConfiguration.TokenLocator.AsNullIfEmpty() ?? httpTokenServiceConfig.TokenLocator;
                                     client.MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration = httpTokenServiceConfig;
                                 }
                             }

@@ -1,8 +1,8 @@
 /*
  * Attaches an Authorization header to every request sent through this handler. The constructor
  * settles the url, credentials, query, token locator and client type once, falling back to the
- * token service's defaults. On send, the request's Polly execution context is checked: if it has
- * no entries, the token service is asked for a token, which is stored under a fixed key in a new
+ * token service's defaults. On send, the request's Polly execution context is checked: if it holds
+ * no token, the token service is asked for a token, which is stored under a fixed key in a new
  * context attached to the request. The token is then read from that context, its scheme and value
  * are written to the header, and the request goes on to the base handler.
  */
@@ -85,12 +85,19 @@ namespace syntax.Security.Authorization
         /// <returns></returns>
         protected async override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
+            // Without a token service (the parameterless constructor) no token is needed, and the
+            // request goes on to the base handler as it is.
+            if (TokenService == null)
+            {
+                return await base.SendAsync(request, cancellationToken);
+            }
+
             var context = request.GetPolicyExecutionContext();
 
-            // An empty context means no token has been fetched for this request; once one is
-            // stored on the request, sending the same request object again reuses it instead of
-            // asking the service.
-            if (context.Count == 0)
+            // A context without the token key (or none at all) means no token has been fetched for
+            // this request; once one is stored on the request, sending the same request object
+            // again reuses it instead of asking the service.
+            if (context?.ContainsKey(TokenKey) != true)
             {
                 var data = new Dictionary<string, object>()
                 {
