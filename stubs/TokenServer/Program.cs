@@ -2,8 +2,9 @@
  * Stand-in token server for the library's tests and example; not a real sign-in server. For the
  * realm, clients and users in appsettings.json it answers the URL shapes that the library calls:
  * an OpenID Connect token endpoint (password, client_credentials and authorization_code grants;
- * the last with PKCE, S256 only, and an id token for the openid scope), a login page with its form post, the admin API's session delete, a plain HTTP token service
- * (/token), a GraphQL getToken mutation (/graphql) and /api/echo, which stands for a remote API.
+ * the last with PKCE, S256 only, and an id token for the openid scope), a login page with its form
+ * post, the admin API's session delete, a plain HTTP token service (/token), a GraphQL getToken
+ * mutation (/graphql) and /api/echo, which stands for a remote API.
  * What it issued is kept in memory; its JWTs are unsigned.
  */
 using System.Buffers.Text;
