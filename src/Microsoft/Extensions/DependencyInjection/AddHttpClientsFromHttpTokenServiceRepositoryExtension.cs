@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using Polly;
 using System.Net;
 using syntax.Security.Authorization;

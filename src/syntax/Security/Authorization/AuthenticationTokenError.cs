@@ -2,11 +2,6 @@
  * Reports the outcome of a token request; None, the zero value, means no error, the others name a
  * failure.
  */
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Extensions.Logging;
-
 namespace syntax.Security.Authorization
 {
     ///<summary>

@@ -3,10 +3,7 @@
  * service, both asynchronous.
  */
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Logging;
 
 namespace syntax.Security.Authorization
 {

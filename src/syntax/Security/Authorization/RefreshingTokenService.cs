@@ -6,9 +6,7 @@
  * ones are sent.
  */
 using System;
-using System.Runtime;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Http;
 
 namespace syntax.Security.Authorization
 {
