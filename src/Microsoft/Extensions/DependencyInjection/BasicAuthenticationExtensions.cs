@@ -14,7 +14,7 @@ public static class BasicAuthenticationExtensions
     {
         return builder.AddBasic<TAuthCheck>(
             "Basic",
-            httpClientFactoryBuilderOptions ?? null,
+            httpClientFactoryBuilderOptions,
             _ => { });
     }
 
@@ -23,7 +23,7 @@ public static class BasicAuthenticationExtensions
     {
         return builder.AddBasic<TAuthCheck>(
             authenticationScheme,
-            httpClientFactoryBuilderOptions ?? null,
+            httpClientFactoryBuilderOptions,
             _ => { });
     }
 
@@ -32,7 +32,7 @@ public static class BasicAuthenticationExtensions
     {
         return builder.AddBasic<TAuthCheck>(
             "Basic",
-            httpClientFactoryBuilderOptions ?? null,
+            httpClientFactoryBuilderOptions,
             configureOptions
             );
     }

@@ -133,9 +133,7 @@ public class AuthorizationCodeFlowTokenService
 
         response.EnsureSuccessStatusCode();
 
-        var code = ExtractCodeFromUriQueryParameter(response.RequestMessage.RequestUri);
-
-        return code;
+        return ExtractCodeFromUriQueryParameter(response.RequestMessage.RequestUri);
     }
 
     private async Task<TokenResponse?> GetTokensAsync(string code, string codeVerifier)
@@ -165,7 +163,7 @@ public class AuthorizationCodeFlowTokenService
         var bytes = new byte[32];
         rng.GetBytes(bytes);
         var codeVerifier = Base64UrlEncode(Convert.ToBase64String(bytes));
-        var codeChallenge = Base64UrlEncode(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(codeVerifier))));
+        var codeChallenge = Base64UrlEncode(Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(codeVerifier))));
 
         return (codeVerifier, codeChallenge);
     }

@@ -74,8 +74,7 @@ namespace syntax.Security.Authorization
                 var oBody = GetTokenRequestBody(oAuthenticationTokenRequestModel);
                 var oResponse = await httpClient.PostAsync(authenticationOptions.TokenEndpoint, oBody).ConfigureAwait(false);
                 var oResponseContent = await oResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var oResult = JsonConvert.DeserializeObject<AuthenticationTokenResponseModel>(oResponseContent);
-                return oResult;
+                return JsonConvert.DeserializeObject<AuthenticationTokenResponseModel>(oResponseContent);
             }
         }
 
@@ -90,9 +89,7 @@ namespace syntax.Security.Authorization
                 new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.Username,authenticationTokenRequestModel.Username),
                 new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.Password,authenticationTokenRequestModel.Password)
             };
-            var obody = new FormUrlEncodedContent(oList);
-
-            return obody;
+            return new FormUrlEncodedContent(oList);
         }
     }
 }

@@ -323,9 +323,7 @@ namespace syntax.Security.Authorization {
 
                     // Read through dynamic binding, so the response data must contain
                     // getToken.tokenResult.payload.token; a missing level throws at run time.
-                    var token = Convert.ToString(graphQLResponse.Data.getToken.tokenResult.payload.token);
-
-                    return token;
+                    return Convert.ToString(graphQLResponse.Data.getToken.tokenResult.payload.token);
                 }
             }
         }

@@ -23,15 +23,15 @@ namespace syntax.Security.Authorization {
         /// <summary>
         /// A typed logger, so entries are categorised under this class's name.
         /// </summary>
-        private readonly Microsoft.Extensions.Logging.ILogger<RemoteServiceClientHttpLogger> Logger;
+        private readonly ILogger<RemoteServiceClientHttpLogger> Logger;
         /// <summary>
         /// Initialises an instance
         /// </summary>
         public RemoteServiceClientHttpLogger(
-            Microsoft.Extensions.Logging.ILogger<RemoteServiceClientHttpLogger> logger) {
+            ILogger<RemoteServiceClientHttpLogger> logger) {
             // Fails at construction with ArgumentNullException rather than on the first logged
             // request.
-            Logger = (logger == null) ? throw new ArgumentNullException(nameof(logger)) : logger;
+            Logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
         /// <summary>
