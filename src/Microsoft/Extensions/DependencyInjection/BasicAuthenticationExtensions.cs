@@ -13,7 +13,7 @@ public static class BasicAuthenticationExtensions
         where TAuthCheck : class, IAuthenticationCheck
     {
         return builder.AddBasic<TAuthCheck>(
-            "Basic",
+            BasicAuthenticationDefaults.AuthenticationScheme,
             httpClientFactoryBuilderOptions,
             _ => { });
     }
@@ -31,7 +31,7 @@ public static class BasicAuthenticationExtensions
         where TAuthCheck : class, IAuthenticationCheck
     {
         return builder.AddBasic<TAuthCheck>(
-            "Basic",
+            BasicAuthenticationDefaults.AuthenticationScheme,
             httpClientFactoryBuilderOptions,
             configureOptions
             );
