@@ -13,12 +13,12 @@ public static class AddHttpClientsFromHttpTokenServiceRepositoryExtension
     {
         services.AddScoped<RemoteServiceClientHttpLogger>();
 
-        var configurationRepository = configuration.GetSection(RemoteServiceClientRepositoryConfiguration.ConfigurationSection).Get<RemoteServiceClientRepositoryConfiguration>();
+        var clientRepositoryConfiguration = configuration.GetSection(RemoteServiceClientRepositoryConfiguration.ConfigurationSection).Get<RemoteServiceClientRepositoryConfiguration>();
 
-        if (configurationRepository != null && configurationRepository.Clients.Any())
+        if (clientRepositoryConfiguration != null && clientRepositoryConfiguration.Clients.Any())
         {
-            var clientConfigurationRepository = configuration.GetSection(HttpTokenServiceRepositoryConfiguration.ConfigurationSection).Get<HttpTokenServiceRepositoryConfiguration>();
-            var remoteServiceClients = new RemoteServiceClientRepository(configurationRepository, clientConfigurationRepository);
+            var tokenServiceRepositoryConfiguration = configuration.GetSection(HttpTokenServiceRepositoryConfiguration.ConfigurationSection).Get<HttpTokenServiceRepositoryConfiguration>();
+            var remoteServiceClients = new RemoteServiceClientRepository(clientRepositoryConfiguration, tokenServiceRepositoryConfiguration);
 
             if (remoteServiceClients != null && remoteServiceClients.ConfigurationRepository != null && remoteServiceClients.ConfigurationRepository.Any())
             {

@@ -46,14 +46,14 @@ public static class BasicAuthenticationExtensions
 
         if (httpClientFactoryBuilderOptions != null && !string.IsNullOrEmpty(httpClientFactoryBuilderOptions.HttpClientName))
         {
-            var builderResult = builder.Services.AddHttpClient(httpClientFactoryBuilderOptions.HttpClientName, c =>
+            var httpClientBuilder = builder.Services.AddHttpClient(httpClientFactoryBuilderOptions.HttpClientName, c =>
             {
                 c.DefaultRequestHeaders.Add("Accept", "application/json");
             });
 
             if (httpClientFactoryBuilderOptions.AcceptUntrustedSsl)
             {
-                builderResult.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+                httpClientBuilder.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
                     ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>

@@ -44,9 +44,9 @@ public class AuthenticationCheck : IAuthenticationCheck
 
                 if(response != null && response.ExpiresIn > 0)
                 {
-                    var authenticationTokenResponse = await LogoutAfterTokenAcquisitionAsync(options.TokenAuthenticationOptions, httpClientFactory, response.SessionState).ConfigureAwait(false);
+                    var logoutErrors = await LogoutAfterTokenAcquisitionAsync(options.TokenAuthenticationOptions, httpClientFactory, response.SessionState).ConfigureAwait(false);
                     
-                    response.AuthenticationTokenLogoutError = authenticationTokenResponse?.AuthenticationTokenLogoutError ?? AuthenticationTokenError.None;
+                    response.AuthenticationTokenLogoutError = logoutErrors?.AuthenticationTokenLogoutError ?? AuthenticationTokenError.None;
 
                     return true;
                 }

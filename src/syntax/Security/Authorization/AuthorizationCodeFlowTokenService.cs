@@ -44,7 +44,7 @@ public class AuthorizationCodeFlowTokenService
         string authorizationServiceUrl, string tokenServiceUrl, string appRedirectUrl
         )
     {
-        TokenResponse? t = null;
+        TokenResponse? tokenResponse = null;
         // Both settings are needed: the login post must send the cookies set by the first GET, and
         // the code appears only on the URL reached after redirects.
         var handler = new HttpClientHandler
@@ -64,15 +64,15 @@ public class AuthorizationCodeFlowTokenService
                 client
             );
 
-            t = await authService.GetAccessTokenAsync();
+            tokenResponse = await authService.GetAccessTokenAsync();
         }
 
         // This only decodes the token strings; nothing here validates signatures or lifetimes.
         // No id token comes back when the scope does not ask for one (no openid).
-        var idToken = t?.IdToken == null ? null : new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(t.IdToken);
-        var accessToken = new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(t?.AccessToken);
+        var idToken = tokenResponse?.IdToken == null ? null : new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(tokenResponse.IdToken);
+        var accessToken = new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(tokenResponse?.AccessToken);
 
-        return new AuthorizationCodeFlowTokenServiceResponse (t, idToken, accessToken);
+        return new AuthorizationCodeFlowTokenServiceResponse (tokenResponse, idToken, accessToken);
     }
 
     /// <summary>
@@ -90,14 +90,14 @@ public class AuthorizationCodeFlowTokenService
     private async Task<(string authUrl, string state)> GetAuthUrl(string codeChallenge)
     {
         // Only the redirect URI is escaped; client id and scope go into the query as given.
-        var returnUrl = AuthorizationServiceUrl +
+        var authorizationRequestUrl = AuthorizationServiceUrl +
                         $"?client_id={Credentials.ClientId}" +
                         $"&redirect_uri={Uri.EscapeDataString(AppRedirectUrl)}" +
                         $"&response_type=code" +
                         $"&scope={Scope}" +
                         $"&code_challenge={codeChallenge}&code_challenge_method=S256";
 
-        var response = await HttpClient.GetAsync(returnUrl);
+        var response = await HttpClient.GetAsync(authorizationRequestUrl);
         response.EnsureSuccessStatusCode();
 
         var html = await response.Content.ReadAsStringAsync();

@@ -24,19 +24,19 @@ namespace syntax.Security.Authorization
                 case BasicAuthenticationCheckType.ByLoginRepository:
                     if (options.LoginRepository != null && !string.IsNullOrWhiteSpace(options.TokenAuthenticationOptions.UserName))
                     {
-                        options.LoginRepository.TryGetValue(options.TokenAuthenticationOptions.UserName,out string userPassWord);
+                        options.LoginRepository.TryGetValue(options.TokenAuthenticationOptions.UserName,out string loginRepositoryPassword);
 
-                        if (!string.IsNullOrWhiteSpace(userPassWord))
+                        if (!string.IsNullOrWhiteSpace(loginRepositoryPassword))
                         {
-                            if (userPassWord.Equals(options.TokenAuthenticationOptions.UserPassword, StringComparison.Ordinal))
+                            if (loginRepositoryPassword.Equals(options.TokenAuthenticationOptions.UserPassword, StringComparison.Ordinal))
                             {
                                 return true;
                             }
                         }
                         if (options.LoginRepository.Count == 1)
                         {
-                            options.LoginRepository.TryGetValue("*", out string oValue);
-                            if (oValue == "*")
+                            options.LoginRepository.TryGetValue("*", out string wildcardPassword);
+                            if (wildcardPassword == "*")
                             {
                                 return true;
                             }
@@ -44,8 +44,8 @@ namespace syntax.Security.Authorization
                     }
                     break;
                 case BasicAuthenticationCheckType.ByTokenService:
-                    var oResult = await GetTokenResponseAsync(options.TokenAuthenticationOptions, httpClientFactory).ConfigureAwait(false);
-                    if (oResult != null && oResult.ExpiresIn > 0)
+                    var response = await GetTokenResponseAsync(options.TokenAuthenticationOptions, httpClientFactory).ConfigureAwait(false);
+                    if (response != null && response.ExpiresIn > 0)
                     {
                         return true;
                     }
@@ -62,7 +62,7 @@ namespace syntax.Security.Authorization
         {
             using (var httpClient = httpClientFactory.CreateClient(authenticationOptions.HttpClientFactoryOptions?.HttpClientName ?? Options.DefaultName))
             {
-                var oAuthenticationTokenRequestModel = new AuthenticationTokenRequestModel
+                var authenticationTokenRequestModel = new AuthenticationTokenRequestModel
                 {
                     GrantType = TokenServiceAuthenticationRequestMapping.GrantType_Password,
                     ClientId = authenticationOptions.ClientId ?? throw new Exception("ClientId"),
@@ -71,17 +71,17 @@ namespace syntax.Security.Authorization
                     Password = authenticationOptions.UserPassword
                 };
 
-                var oBody = GetTokenRequestBody(oAuthenticationTokenRequestModel);
-                var oResponse = await httpClient.PostAsync(authenticationOptions.TokenEndpoint, oBody).ConfigureAwait(false);
-                var oResponseContent = await oResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return JsonConvert.DeserializeObject<AuthenticationTokenResponseModel>(oResponseContent);
+                var tokenRequestBody = GetTokenRequestBody(authenticationTokenRequestModel);
+                var httpResponse = await httpClient.PostAsync(authenticationOptions.TokenEndpoint, tokenRequestBody).ConfigureAwait(false);
+                var httpResponseContent = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return JsonConvert.DeserializeObject<AuthenticationTokenResponseModel>(httpResponseContent);
             }
         }
 
 
         public FormUrlEncodedContent GetTokenRequestBody(AuthenticationTokenRequestModel authenticationTokenRequestModel)
         {
-            var oList = new List<KeyValuePair<string, string>>
+            var tokenRequestFields = new List<KeyValuePair<string, string>>
             {
                 new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.GrantType,authenticationTokenRequestModel.GrantType),
                 new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.ClientId,authenticationTokenRequestModel.ClientId),
@@ -89,7 +89,7 @@ namespace syntax.Security.Authorization
                 new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.Username,authenticationTokenRequestModel.Username),
                 new KeyValuePair<string, string>(TokenServiceAuthenticationRequestMapping.Password,authenticationTokenRequestModel.Password)
             };
-            return new FormUrlEncodedContent(oList);
+            return new FormUrlEncodedContent(tokenRequestFields);
         }
     }
 }

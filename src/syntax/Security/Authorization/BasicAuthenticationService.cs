@@ -35,8 +35,8 @@ namespace syntax.Security.Authorization
 						if (loginRepository.Count == 1)
 						{
 							// global -> global password
-							loginRepository.TryGetValue("*", out var globalRepository);
-							if (globalRepository == "*")
+							loginRepository.TryGetValue("*", out var globalPassword);
+							if (globalPassword == "*")
 							{
 								return Task.FromResult(true);
 							}

@@ -258,17 +258,17 @@ namespace syntax.Security.Authorization {
                         // The fields are sent as an application/x-www-form-urlencoded POST body,
                         // whose encoding escapes special characters in the substituted
                         // credentials.
-                        using (var res = await httpClient.PostAsync(url, new FormUrlEncodedContent(paramPairs)))
+                        using (var response = await httpClient.PostAsync(url, new FormUrlEncodedContent(paramPairs)))
                         // A non-success status leaves token null, so nothing is cached and no
                         // exception is raised for it.
-                        if (res.IsSuccessStatusCode) {
-                            var content = await res.Content.ReadAsStringAsync();
-                            var ret = JsonConvert.DeserializeObject<JToken>(content);
+                        if (response.IsSuccessStatusCode) {
+                            var content = await response.Content.ReadAsStringAsync();
+                            var json = JsonConvert.DeserializeObject<JToken>(content);
                             // The body must parse as JSON, and tokenLocator is a JSONPath for
                             // SelectToken that defaults to '$.token'. Example: body
                             // {"token":"abc"} with no locator yields 'abc', while a missing
                             // property yields null.
-                            token = ret?.SelectToken(tokenLocator ?? "$.token")?.ToString();
+                            token = json?.SelectToken(tokenLocator ?? "$.token")?.ToString();
                         }
                         break;
 
@@ -288,8 +288,8 @@ namespace syntax.Security.Authorization {
                 // A new entry gets this service's Scheme. An existing entry is replaced by a new
                 // AuthToken that keeps the old Scheme and carries the new token string, so callers
                 // holding the previous instance still see the old token.
-                TokenRepository.AddOrUpdate(key, new AuthToken() { Scheme = Scheme, Token = token }, (c, t) => {
-                    return new AuthToken() { Scheme = t.Scheme, Token = token };
+                TokenRepository.AddOrUpdate(key, new AuthToken() { Scheme = Scheme, Token = token }, (_, existingToken) => {
+                    return new AuthToken() { Scheme = existingToken.Scheme, Token = token };
                 });
 
                 // Set only after a non-empty token is stored, so a failed attempt returns the

@@ -87,12 +87,12 @@ namespace syntax.Security.Authorization
         public Task<AuthToken> ReadOrAcquireTokenAsync(string url, string userName, string password = null, string query = null, string tokenLocator = null, TokenServiceClientType? clientType = null);
 
         /// <summary>
-        /// Rrefresh a token, side effect (refreshed token available in the <see cref="TokenRepository"/> and returned as <see cref="AuthToken.RetrievedOn"/>)
+        /// Rrefresh a token, side effect (refreshed token available in the <see cref="TokenRepository"/> and returned as <see cref="AuthToken.TokenAcquisitionTime"/>)
         /// </summary>
         /// <param name="url"></param>
         /// <param name="userName"></param>
         /// <param name="password"></param>
-        /// <returns>a fresh token <see cref="AuthToken.RetrievedOn"/></returns>
+        /// <returns>a fresh token <see cref="AuthToken.TokenAcquisitionTime"/></returns>
         public Task<DateTime?> RefreshTokenAsync(string url, string userName, string password = null, string query = null, string tokenLocator = null, TokenServiceClientType? clientType = null);
     }
 }

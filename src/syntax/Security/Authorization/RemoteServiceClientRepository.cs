@@ -44,26 +44,26 @@ namespace syntax.Security.Authorization
                     var client = new List<RemoteServiceClient>(new[] { repoConfig.Client })
                         .Select(client =>
                         {
-                            var httpTokenServiceConfiguration = client.MessageHandler?.TokenAcquisitionHandler?.HttpTokenServiceConfiguration;
+                            var clientTokenServiceConfiguration = client.MessageHandler?.TokenAcquisitionHandler?.HttpTokenServiceConfiguration;
 
                             // Merge client repository config with token service repository config
-                            if (httpTokenServiceConfiguration != null && !string.IsNullOrEmpty(httpTokenServiceConfiguration.IdRef) && httpTokenServiceRepositoryConfiguration != null)
+                            if (clientTokenServiceConfiguration != null && !string.IsNullOrEmpty(clientTokenServiceConfiguration.IdRef) && httpTokenServiceRepositoryConfiguration != null)
                             {
                                 // Ids match case-insensitively, so an IdRef of "sts" finds an
                                 // entry whose Id is "STS".
-                                var httpTokenServiceConfig = JsonConvert.DeserializeObject<HttpTokenServiceConfiguration>(JsonConvert.SerializeObject(httpTokenServiceRepositoryConfiguration.Services.FirstOrDefault(x => x.Id.Equals(httpTokenServiceConfiguration.IdRef, StringComparison.OrdinalIgnoreCase))));
+                                var mergedTokenServiceConfiguration = JsonConvert.DeserializeObject<HttpTokenServiceConfiguration>(JsonConvert.SerializeObject(httpTokenServiceRepositoryConfiguration.Services.FirstOrDefault(x => x.Id.Equals(clientTokenServiceConfiguration.IdRef, StringComparison.OrdinalIgnoreCase))));
 
-                                if (httpTokenServiceConfig != null)
+                                if (mergedTokenServiceConfiguration != null)
                                 {
                                     // The values the client gives overwrite the copy's, the others
                                     // keep the shared entry's; the shared entry and the other
                                     // clients that reference it stay as they were.
-                                    httpTokenServiceConfig.Url = httpTokenServiceConfiguration.Url.AsNullIfEmpty() ?? httpTokenServiceConfig.Url;
-                                    httpTokenServiceConfig.Query = httpTokenServiceConfiguration.Query.AsNullIfEmpty() ?? httpTokenServiceConfig.Query;
-                                    httpTokenServiceConfig.UserName = httpTokenServiceConfiguration.UserName.AsNullIfEmpty() ?? httpTokenServiceConfig.UserName;
-                                    httpTokenServiceConfig.Password = httpTokenServiceConfiguration.Password.AsNullIfEmpty() ?? httpTokenServiceConfig.Password;
-                                    httpTokenServiceConfig.TokenLocator = httpTokenServiceConfiguration.TokenLocator.AsNullIfEmpty() ?? httpTokenServiceConfig.TokenLocator;
-                                    client.MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration = httpTokenServiceConfig;
+                                    mergedTokenServiceConfiguration.Url = clientTokenServiceConfiguration.Url.AsNullIfEmpty() ?? mergedTokenServiceConfiguration.Url;
+                                    mergedTokenServiceConfiguration.Query = clientTokenServiceConfiguration.Query.AsNullIfEmpty() ?? mergedTokenServiceConfiguration.Query;
+                                    mergedTokenServiceConfiguration.UserName = clientTokenServiceConfiguration.UserName.AsNullIfEmpty() ?? mergedTokenServiceConfiguration.UserName;
+                                    mergedTokenServiceConfiguration.Password = clientTokenServiceConfiguration.Password.AsNullIfEmpty() ?? mergedTokenServiceConfiguration.Password;
+                                    mergedTokenServiceConfiguration.TokenLocator = clientTokenServiceConfiguration.TokenLocator.AsNullIfEmpty() ?? mergedTokenServiceConfiguration.TokenLocator;
+                                    client.MessageHandler.TokenAcquisitionHandler.HttpTokenServiceConfiguration = mergedTokenServiceConfiguration;
                                 }
                             }
 
