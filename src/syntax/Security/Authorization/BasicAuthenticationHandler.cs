@@ -67,7 +67,7 @@ public class BasicAuthenticationHandler : AuthenticationHandler<BasicAuthenticat
 
     protected override Task HandleChallengeAsync(AuthenticationProperties properties)
     {
-        Response.Headers.WWWAuthenticate = $"Basic realm=\"{Options.Realm}\"";
+        Response.Headers.WWWAuthenticate = $"{BasicAuthenticationDefaults.AuthenticationScheme} realm=\"{Options.Realm}\"";
         return base.HandleChallengeAsync(properties);
     }
 }
